@@ -71,7 +71,7 @@ namespace UnityEngine
         {
             for (Type t = type; t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized && !f.IsInitOnly) yield return f;
+                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && (f.Attributes & FieldAttributes.NotSerialized) == 0 && !f.IsInitOnly) yield return f;
         }
 
         static void CopyFields(object from, object to, Dictionary<object, object> map)
@@ -95,7 +95,7 @@ namespace UnityEngine
                 foreach (object item in list) copy.Add(CopyValue(item, map));
                 return copy;
             }
-            if (!value.GetType().IsSerializable) return value;
+            if ((value.GetType().Attributes & TypeAttributes.Serializable) == 0) return value;
             object made = Activator.CreateInstance(value.GetType(), true);
             CopyFields(value, made, map);
             return made;
