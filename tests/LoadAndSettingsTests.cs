@@ -17,7 +17,7 @@ namespace HerdBellTests
             TextWriter console = Console.Out;
             var shown = new StringWriter();
             Console.SetOut(shown);
-            long mark = File.Exists(Session.LogPath) ? Session.LogMark() : 0;
+            long mark = Session.LogMark();
             try { Session.Start(); }
             finally { Console.SetOut(console); }
 

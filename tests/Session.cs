@@ -59,7 +59,7 @@ namespace HerdBellTests
 
         internal static int Count(string name) => Items(name).Sum(i => i.m_itemData.m_stack);
 
-        internal static long LogMark() => new FileInfo(LogPath).Length;
+        internal static long LogMark() => File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
 
         internal static string LogSince(long mark)
         {
