@@ -89,7 +89,6 @@ public class ZNet : MonoBehaviour
     {
         public string m_name;
         public ZDOID m_characterID;
-        public Vector3 m_position;
     }
 
     void Awake()
@@ -108,7 +107,6 @@ public class ZNet : MonoBehaviour
     {
         m_name = p.GetPlayerName(),
         m_characterID = new ZDOID(p == Player.m_localPlayer ? s_uid : s_uid + 1 + i, (uint)i + 1),
-        m_position = p.transform.position,
     }).ToList();
 
     public int GetNrOfPlayers() => Player.s_players.Count;
@@ -225,7 +223,6 @@ public class Character : MonoBehaviour
     public void SetTamed(bool tamed) => m_tamed = tamed;
     public bool IsBoss() => m_boss;
     public bool IsDead() => m_dead;
-    public float GetHealth() => m_hitPoints;
 
     /// <summary>At no health the creature dies.</summary>
     public void SetHealth(float health)
@@ -273,7 +270,7 @@ public class Player : Humanoid
 
 /// <summary>Taming: the last feeding is kept in the ZDO, and the animal is hungry once
 /// m_fedDuration seconds have passed since.</summary>
-public class Tameable : MonoBehaviour, Hoverable
+public class Tameable : MonoBehaviour
 {
     public float m_fedDuration = 3000f;
     ZNetView m_nview;
@@ -302,8 +299,6 @@ public class Tameable : MonoBehaviour, Hoverable
         if (m_character.IsTamed()) text += " ( $hud_tame, " + (IsHungry() ? "$hud_tamehungry" : "$hud_tamehappy") + " )";
         return Localization.instance.Localize(text);
     }
-
-    public string GetHoverName() => Localization.instance.Localize(m_character.m_name);
 }
 
 /// <summary>Present while a creature is young.</summary>

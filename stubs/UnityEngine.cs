@@ -141,8 +141,6 @@ namespace UnityEngine
             Engine.s_roots.Add(this);
         }
 
-        public GameObject gameObject => this;
-        public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -178,7 +176,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
@@ -285,7 +282,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopAllCoroutines() => m_routines.Clear();
 
         internal void Advance(Coroutine c)
         {
@@ -344,7 +340,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 
@@ -357,8 +352,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -388,8 +381,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
     }
 
     public struct Vector2
@@ -431,7 +422,6 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
@@ -467,12 +457,6 @@ namespace UnityEngine
             var u = new Vector3(q.x, q.y, q.z);
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
-        }
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Min(1f, Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w));
-            return (float)(2.0 * Math.Acos(dot)) * Mathf.Rad2Deg;
         }
     }
 
@@ -569,7 +553,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
@@ -582,7 +565,6 @@ namespace UnityEngine
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Exp(float f) => (float)Math.Exp(f);
-        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
@@ -591,7 +573,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random s_random = new System.Random();
-        public static void InitState(int seed) => s_random = new System.Random(seed);
         /// <summary>From 0 to 1, both included.</summary>
         public static float value => s_random.Next(0, (1 << 24) + 1) / (float)(1 << 24);
         public static float Range(float min, float max) => min + (max - min) * value;
@@ -619,7 +600,6 @@ namespace UnityEngine
     public class Material : Object
     {
         public Shader shader;
-        public Color color = Color.white;
         public Material(Shader shader) { this.shader = shader; name = shader.name; }
     }
 
@@ -633,14 +613,12 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public readonly TextureFormat format;
-        internal byte[] m_encoded;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.format = format; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
     }
 
     public static class ImageConversion
     {
-        /// <summary>Takes a PNG's size from its header chunk and keeps the file.</summary>
+        /// <summary>Takes a PNG's size from its header chunk.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data)
         {
             byte[] signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -648,7 +626,6 @@ namespace UnityEngine
                 || System.Text.Encoding.ASCII.GetString(data, 12, 4) != "IHDR") return false;
             tex.width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
             tex.height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-            tex.m_encoded = data;
             return true;
         }
     }
@@ -656,9 +633,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, name = texture.name };
     }
 
     public class Mesh : Object
@@ -844,12 +819,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_data, offsetSamples * channels, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(m_data, offsetSamples * channels, data, 0, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
@@ -859,10 +828,9 @@ namespace UnityEngine
     {
         float m_playingUntil = -1f;
         public bool playOnAwake = true;
-        public float spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, pitch = 1f, volume = 1f;
+        public float spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, pitch = 1f;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
-        public AudioClip clip;
 
         public bool isPlaying => Time.time < m_playingUntil;
 

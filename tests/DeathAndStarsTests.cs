@@ -10,9 +10,7 @@ namespace HerdBellTests
     {
         static HerdYield FedBoarHolding3Bronze()
         {
-            Session.Start();
-            Session.Bell(Vector3.zero);
-            Session.Set("1 - Ranch", "Minutes per yield", 5f);
+            Session.Ranch(Vector3.zero);
             Session.Yields("Boar", "Bronze 1");
             HerdYield boar = Session.Animal("Boar", new Vector3(4f, 0f, 2f));
             Engine.Run(1000f);

@@ -11,10 +11,8 @@ namespace HerdBellTests
         /// scraps; the second has 2 stars (+50%). The player is 3 m from the bell, facing it.</summary>
         static (HerdBell bell, HerdYield plain, HerdYield starred) Herd(Vector3 bellAt)
         {
-            Session.Start();
+            HerdBell bell = Session.Ranch(bellAt);
             Session.Player.transform.position = bellAt + new Vector3(0f, 0f, -3f);
-            HerdBell bell = Session.Bell(bellAt);
-            Session.Set("1 - Ranch", "Minutes per yield", 5f);
             Session.Yields("Boar", "LeatherScraps 2");
             HerdYield plain = Session.Animal("Boar", bellAt + new Vector3(4f, 0f, 2f));
             HerdYield starred = Session.Animal("Boar", bellAt + new Vector3(-4f, 0f, 2f), level: 3);
@@ -39,7 +37,7 @@ namespace HerdBellTests
 
             Quaternion rest = bell.m_swing.localRotation;
             Engine.Step(0.2f);
-            Assert.True(Quaternion.Angle(rest, bell.m_swing.localRotation) > 5f);
+            Assert.True(System.Math.Abs(bell.m_swing.localRotation.z - rest.z) > 0.05f);
             Assert.True(bell.GetComponent<AudioSource>().isPlaying);
         }
 

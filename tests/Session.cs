@@ -38,6 +38,15 @@ namespace HerdBellTests
 
         internal static void Yields(string creature, string line) => Set("4 - Creature yields", creature, line);
 
+        /// <summary>A new session with a bell at a spot and 5 minutes (300 s) a yield.</summary>
+        internal static HerdBell Ranch(Vector3 bellAt)
+        {
+            Start();
+            HerdBell bell = Bell(bellAt);
+            Set("1 - Ranch", "Minutes per yield", 5f);
+            return bell;
+        }
+
         internal static HerdBell Bell(Vector3 at)
         {
             GameObject bell = Object.Instantiate(ZNetScene.instance.GetPrefab(HerdBellPlugin.BellPrefabName), at, Quaternion.identity);

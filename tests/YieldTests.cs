@@ -10,9 +10,7 @@ namespace HerdBellTests
         /// <summary>A bell at the origin, 5 minutes (300 s) a yield, room for 20.</summary>
         static void Ranch()
         {
-            Session.Start();
-            Session.Bell(Vector3.zero);
-            Session.Set("1 - Ranch", "Minutes per yield", 5f);
+            Session.Ranch(Vector3.zero);
             Session.Set("1 - Ranch", "Max stored yields", 20);
         }
 
