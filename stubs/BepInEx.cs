@@ -288,10 +288,7 @@ namespace BepInEx.Configuration
             if (m_orphans.TryGetValue(definition, out string text))
             {
                 m_orphans.Remove(definition);
-                bool save = SaveOnConfigSet;
-                SaveOnConfigSet = false;
-                entry.SetSerializedValue(text);
-                SaveOnConfigSet = save;
+                SetWithoutSaving(entry, text);
             }
             return entry;
         }
@@ -338,6 +335,15 @@ namespace BepInEx.Configuration
                 }
             }
             File.WriteAllText(ConfigFilePath, text.ToString());
+        }
+
+        /// <summary>Sets an entry from text without writing the file.</summary>
+        internal void SetWithoutSaving(ConfigEntryBase entry, string text)
+        {
+            bool save = SaveOnConfigSet;
+            SaveOnConfigSet = false;
+            try { entry.SetSerializedValue(text); }
+            finally { SaveOnConfigSet = save; }
         }
 
         internal void OnSettingChanged(ConfigEntryBase entry)

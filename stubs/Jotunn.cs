@@ -176,12 +176,9 @@ namespace Jotunn.Managers
         {
             foreach (ConfigFile local in Chainloader.Plugins.Select(p => p.Config))
             {
-                bool save = local.SaveOnConfigSet;
-                local.SaveOnConfigSet = false;
                 foreach (ConfigEntryBase entry in local.Entries)
                     if (entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly)
-                        && host.TryGetText(entry.Definition, out string text)) entry.SetSerializedValue(text);
-                local.SaveOnConfigSet = save;
+                        && host.TryGetText(entry.Definition, out string text)) local.SetWithoutSaving(entry, text);
             }
             OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs(true));
         }
