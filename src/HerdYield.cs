@@ -306,7 +306,7 @@ namespace HerdBellMod
                 }
                 // Catching up first means the collect also hands out what was earned since the
                 // last pass.
-                Tick();
+                CatchUp(out _);
                 DropStored(dropAt, HerdBellPlugin.DropAtPlayer.Value, Talk.NameOf(sender));
             }
             catch (Exception e)

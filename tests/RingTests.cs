@@ -39,6 +39,13 @@ namespace HerdBellTests
             Engine.Step(0.2f);
             Assert.True(System.Math.Abs(bell.m_swing.localRotation.z - rest.z) > 0.05f);
             Assert.True(bell.GetComponent<AudioSource>().isPlaying);
+
+            // Dropping automatically, switched on since the last pass, still hands it all to the ringer.
+            (bell, _, _) = Herd(Vector3.zero);
+            Session.Set("1 - Ranch", "Drop automatically", true);
+            bell.Interact(Session.Player, false, false);
+            Assert.Equal(3 * 2 + 3 * 3, Session.Count("LeatherScraps"));
+            Assert.All(Dropped(), p => Assert.True(Vector3.Distance(p, new Vector3(0f, 0.4f, -2.2f)) < 0.8f));
         }
 
         [Fact]
