@@ -138,11 +138,11 @@ namespace HerdBellMod
         {
             // The value out of CatchUp is the whole amount held, not only this pass's gain. A pass
             // that caught up with something to hold therefore drops all of it.
-            if (!CatchUp(out int newlyStored) || !HerdBellPlugin.AutoDrop.Value)
+            if (!CatchUp(out int stored) || !HerdBellPlugin.AutoDrop.Value)
             {
                 return;
             }
-            if (newlyStored > 0) DropStored(Feet);
+            if (stored > 0) DropStored(Feet);
         }
 
         /// <summary>Where a gift appears: just behind the beast, a little above its feet.</summary>
@@ -320,8 +320,8 @@ namespace HerdBellMod
             ZDO zdo = m_nview.GetZDO();
             // The count is zeroed before anything spawns, so a failure partway can lose items but
             // never drop them twice. With no products the count is still cleared.
-            int uncertain = zdo.GetInt(KeyStored, 0);
-            if (uncertain <= 0)
+            int stored = zdo.GetInt(KeyStored, 0);
+            if (stored <= 0)
             {
                 return;
             }
@@ -335,12 +335,12 @@ namespace HerdBellMod
             // s_roll is shared by every creature. It is cleared before and after use so no roll
             // leaks into the next drop.
             s_roll.Clear();
-            int nearStars = m_character.GetLevel();
+            int level = m_character.GetLevel();
             // Each stored yield is rolled on its own against the product table, weighted by the
             // creature's level.
-            for (int i = 0; i < uncertain; i++)
+            for (int i = 0; i < stored; i++)
             {
-                YieldTable.Roll(products, nearStars, s_roll);
+                YieldTable.Roll(products, level, s_roll);
             }
 
             // The first pile made is remembered as the stacks go down, for the settle check in LogDrop.
@@ -350,9 +350,9 @@ namespace HerdBellMod
             Vector3 firstAt = at;
             foreach (KeyValuePair<GameObject, int> kv in s_roll)
             {
-                GameObject after = DropStacks(kv.Key, kv.Value, at, keepOutOfWalls);
+                GameObject pile = DropStacks(kv.Key, kv.Value, at, keepOutOfWalls);
                 items += (items.Length > 0 ? ", " : "") + kv.Key.name + " x" + kv.Value;
-                if (first == null && after != null) { first = after; firstName = kv.Key.name; firstAt = after.transform.position; }
+                if (first == null && pile != null) { first = pile; firstName = kv.Key.name; firstAt = pile.transform.position; }
             }
             s_roll.Clear();
 
@@ -360,11 +360,11 @@ namespace HerdBellMod
             {
                 // A death drop writes its own capped log line and skips the collect and auto-drop
                 // logging.
-                try { LogDeathDrop(at, uncertain, deathCaughtUp, items); }
+                try { LogDeathDrop(at, stored, deathCaughtUp, items); }
                 catch (Exception e) { HerdBellPlugin.Log.LogDebug("Logging a death drop failed: " + e.Message); }
                 return;
             }
-            LogDrop(at, uncertain, items, keepOutOfWalls, forWho, first, firstName, firstAt);
+            LogDrop(at, stored, items, keepOutOfWalls, forWho, first, firstName, firstAt);
         }
 
         // One line every time a creature drops its yield, with the land's own height from the

@@ -78,17 +78,17 @@ namespace HerdBellMod
             if (!herd.IsGrown) return yields + " <color=#c0c0c0>- when grown</color>";
             int stored = herd.Stored;
             int max = HerdBellPlugin.MaxStored.Value;
-            string uncertain = stored > 0 ? stored + "/" + max + " ready" : null;
+            string ready = stored > 0 ? stored + "/" + max + " ready" : null;
             // The lines are checked in order: full, then bell, then hunger. A full creature
             // therefore shows as full even when it is away from a bell or hungry.
             if (stored >= max) return yields + " - <color=#a5e07a>full (" + stored + "/" + max + "), ring a Herd bell</color>";
-            if (!herd.NearBell) return yields + " - <color=#ff9a7a>needs a Herd bell within " + HerdBellPlugin.BellRadius.Value.ToString("0") + " m</color>" + (uncertain != null ? " (" + uncertain + ")" : "");
-            if (HerdBellPlugin.RequireFed.Value && herd.IsHungry) return yields + " - <color=#ff9a7a>hungry, not producing</color>" + (uncertain != null ? " (" + uncertain + ")" : "");
+            if (!herd.NearBell) return yields + " - <color=#ff9a7a>needs a Herd bell within " + HerdBellPlugin.BellRadius.Value.ToString("0") + " m</color>" + (ready != null ? " (" + ready + ")" : "");
+            if (HerdBellPlugin.RequireFed.Value && herd.IsHungry) return yields + " - <color=#ff9a7a>hungry, not producing</color>" + (ready != null ? " (" + ready + ")" : "");
             // Example: progress 0.25 at 600 s per yield leaves 7.5 minutes, shown rounded up as
             // "next in 8 min".
             float minutes = Mathf.Max(0f, (1f - Mathf.Clamp01(herd.Progress)) * herd.SecondsPerYield / 60f);
             string next = minutes < 1f ? "next in under a minute" : "next in " + Mathf.CeilToInt(minutes) + " min";
-            return yields + " - " + (uncertain != null ? uncertain + ", " : "") + next;
+            return yields + " - " + (ready != null ? ready + ", " : "") + next;
         }
     }
 }

@@ -116,8 +116,8 @@ namespace HerdBellMod
                 if (level <= 1) return;
 
                 // When this is true, only tamed creatures are rescaled.
-                bool wild = HerdBellPlugin.WildToo != null && !HerdBellPlugin.WildToo.Value;
-                if (wild && !ch.IsTamed()) return;
+                bool tamedOnly = HerdBellPlugin.WildToo != null && !HerdBellPlugin.WildToo.Value;
+                if (tamedOnly && !ch.IsTamed()) return;
 
                 // with the doubling curve, levels up to Stars that double are left as the game rolls them
                 bool bell = HerdBellPlugin.KillLikeBell == null || HerdBellPlugin.KillLikeBell.Value;

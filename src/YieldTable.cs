@@ -34,17 +34,17 @@ namespace HerdBellMod
             // callers must not change it.
             if (s_cache.TryGetValue(key, out cached)) return cached;
 
-            List<Product> npcYield = Build(character, key);
+            List<Product> products = Build(character, key);
 
             // without the item database nothing can be worked out just now; the
             // answer is not cached so that a later call tries again.
-            if (ObjectDB.instance != null) s_cache[key] = npcYield;
-            return npcYield;
+            if (ObjectDB.instance != null) s_cache[key] = products;
+            return products;
         }
 
         private static List<Product> Build(Character character, string key)
         {
-            List<Product> npcYield = new List<Product>();
+            List<Product> products = new List<Product>();
 
             try
             {
@@ -53,7 +53,7 @@ namespace HerdBellMod
                 // The boss check comes before any listing, so a listing for a boss is ignored
                 // while bosses are off.
                 if (character.IsBoss() && !HerdBellPlugin.BossesYield.Value)
-                    return npcYield;
+                    return products;
 
                 // 1. an explicit statement of that type's yield
                 List<string[]> listed = Find(s_overrides, key);
@@ -62,17 +62,17 @@ namespace HerdBellMod
                     // Only a listing that is exactly one bare word "none" or "nothing" counts;
                     // "none 1" is parsed as an item.
                     if (IsNone(listed))
-                        return npcYield;             // says, in so many words, that it yields nothing
+                        return products;             // says, in so many words, that it yields nothing
 
                     foreach (string[] t in listed)
                     {
                         Product p = ParseItem(t, key);
-                        if (p != null) npcYield.Add(p);
+                        if (p != null) products.Add(p);
                     }
 
                     // If only some listed items exist, just those are used; the natural drops
                     // serve only when none do.
-                    if (npcYield.Count > 0) return npcYield;
+                    if (products.Count > 0) return products;
 
                     // named only things that are not in this world's data; fall back
                     // to what it can actually drop rather than coming back empty.
@@ -82,7 +82,7 @@ namespace HerdBellMod
 
                 // 2. the creature's own drop table
                 CharacterDrop drops = character.GetComponent<CharacterDrop>();
-                if (drops == null || drops.m_drops == null) return npcYield;
+                if (drops == null || drops.m_drops == null) return products;
 
                 foreach (CharacterDrop.Drop drop in drops.m_drops)
                 {
@@ -98,7 +98,7 @@ namespace HerdBellMod
                     p.Min = Mathf.Max(1, drop.m_amountMin);
                     p.Max = Mathf.Max(p.Min, drop.m_amountMax);
                     p.Chance = Mathf.Clamp01(drop.m_chance);
-                    npcYield.Add(p);
+                    products.Add(p);
                 }
             }
             catch (Exception e)
@@ -106,7 +106,7 @@ namespace HerdBellMod
                 HerdBellPlugin.Log.LogWarning("Working out the yield of " + key + " failed: " + e.Message);
             }
 
-            return npcYield;
+            return products;
         }
 
         // ---------------------------------------------------------------- filters
@@ -268,8 +268,8 @@ namespace HerdBellMod
         /// <summary>"Neck=Wood 1-3,Resin 1; Lox=Greydwarf_Eye 1" → { key → items }.</summary>
         internal static Dictionary<string, List<string[]>> ParseOverrides(string text)
         {
-            Dictionary<string, List<string[]>> managed = new Dictionary<string, List<string[]>>();
-            if (String.IsNullOrEmpty(text)) return managed;
+            Dictionary<string, List<string[]>> map = new Dictionary<string, List<string[]>>();
+            if (String.IsNullOrEmpty(text)) return map;
 
             string[] entries = text.Split(';');
             for (int i = 0; i < entries.Length; i++)
@@ -285,9 +285,9 @@ namespace HerdBellMod
 
                 // Keys are stored lower case so Find can match prefab names regardless of case; a
                 // later entry for the same type replaces an earlier one.
-                managed[type.ToLowerInvariant()] = ParseItems(items);
+                map[type.ToLowerInvariant()] = ParseItems(items);
             }
-            return managed;
+            return map;
         }
 
         /// <summary>"Wood 1-3 , Resin 1" → one token array per piece, comma-separated.</summary>
