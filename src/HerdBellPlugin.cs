@@ -43,7 +43,7 @@ namespace HerdBellMod
 
         private void Awake()
         {
-            Log = this.Logger;
+            Log = Logger;
             BindConfig();
             // Saving right after binding writes every new key and its default into the config
             // file, so players can see and edit them before they first change anything.

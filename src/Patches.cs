@@ -73,8 +73,7 @@ namespace HerdBellMod
         internal static string YieldLine(HerdYield herd)
         {
             if (herd.Products.Count == 0) return null; // Prefab names its products in no table: say nothing rather than guess.
-            string what = YieldTable.Describe(herd.Products);
-            string yields = "<color=#e3c77a>Yields</color> " + what;
+            string yields = "<color=#e3c77a>Yields</color> " + YieldTable.Describe(herd.Products);
             if (!herd.IsGrown) return yields + " <color=#c0c0c0>- when grown</color>";
             int stored = herd.Stored;
             int max = HerdBellPlugin.MaxStored.Value;

@@ -84,7 +84,7 @@ namespace HerdBellMod
             if (amount != GameCap || vanilla <= 1f || d == null) return amount;
             // For example vanilla 8 gives ceil(100/8) = 13, the smallest starless roll that would
             // hit the cap of 100.
-            int rolls = System.Math.Max(1, (int)System.Math.Ceiling((double)(GameCap / vanilla)));
+            int rolls = System.Math.Max(1, (int)System.Math.Ceiling(GameCap / vanilla));
             int starless = 0;
             for (int tries = 0; tries < 50 && starless < rolls; tries++) starless = RollStarless(d);
             // If 50 tries never reach that roll, the minimum roll that would reach the cap is used

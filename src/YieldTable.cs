@@ -236,7 +236,7 @@ namespace HerdBellMod
         internal static bool IsNone(List<string[]> items)
         {
             return items.Count == 1 && items[0].Length == 1
-                && (String.Equals(items[0][0], "none", StringComparison.OrdinalIgnoreCase)
+                && (String.Equals(items[0][0], CreatureYields.NoneWord, StringComparison.OrdinalIgnoreCase)
                     || String.Equals(items[0][0], "nothing", StringComparison.OrdinalIgnoreCase));
         }
 
