@@ -152,31 +152,31 @@ namespace HerdBellMod
 
             // A wall is looked for at each height, over the whole step plus the room kept
             // clear in front of it.
-            float[] hits = new float[DropSpot.WallHeights.Length];
-            for (int i = 0; i < DropSpot.WallHeights.Length; i++)
+            float[] hits = new float[WallHeights.Length];
+            for (int i = 0; i < WallHeights.Length; i++)
             {
                 RaycastHit wall;
                 // The ray reaches Ahead + Room, so a wall just past the wanted spot still pulls it
                 // back by the room. Hits on the two heights cover both low walls and overhangs.
-                hits[i] = Physics.Raycast(standing + Vector3.up * DropSpot.WallHeights[i], dir,
-                    out wall, DropSpot.Ahead + DropSpot.Room, DropSpot.Mask,
+                hits[i] = Physics.Raycast(standing + Vector3.up * WallHeights[i], dir,
+                    out wall, Ahead + Room, Mask,
                     QueryTriggerInteraction.Ignore)
                     ? wall.distance
                     : -1f;
             }
 
-            float keep = DropSpot.Keep(DropSpot.Ahead, DropSpot.Room, hits);
+            float keep = Keep(Ahead, Room, hits);
             // The 0.01 tolerance stops a float rounding step from being reported as a wall.
-            note = keep < DropSpot.Ahead - 0.01f
-                ? "something solid " + DropSpot.M(keep + DropSpot.Room) +
-                      " m ahead, so " + DropSpot.M(keep) + " m in front"
-                : DropSpot.M(keep) + " m in front";
+            note = keep < Ahead - 0.01f
+                ? "something solid " + M(keep + Room) +
+                      " m ahead, so " + M(keep) + " m in front"
+                : M(keep) + " m in front";
 
             // The floor at the spot itself, not at the feet. With no floor there the drop
             // comes back to the feet and the floor below them is looked for instead.
             RaycastHit floor;
-            bool found = Physics.Raycast(standing + dir * keep + Vector3.up * DropSpot.FloorFrom,
-                Vector3.down, out floor, DropSpot.FloorReach, DropSpot.Mask,
+            bool found = Physics.Raycast(standing + dir * keep + Vector3.up * FloorFrom,
+                Vector3.down, out floor, FloorReach, Mask,
                 QueryTriggerInteraction.Ignore);
             // The feet are tried only when the step went out. With keep already zero, the same ray
             // would give the same result again.
@@ -184,18 +184,18 @@ namespace HerdBellMod
             {
                 keep = 0f;
                 note = "no floor in front, so right at the feet";
-                found = Physics.Raycast(standing + Vector3.up * DropSpot.FloorFrom,
-                    Vector3.down, out floor, DropSpot.FloorReach, DropSpot.Mask,
+                found = Physics.Raycast(standing + Vector3.up * FloorFrom,
+                    Vector3.down, out floor, FloorReach, Mask,
                     QueryTriggerInteraction.Ignore);
             }
 
             // With no floor anywhere, the drop uses the feet's height, and the note says so.
             float floorY = found ? floor.point.y : standing.y;
 
-            note += found ? ", floor " + DropSpot.M(standing.y - floorY) + " m below the feet"
+            note += found ? ", floor " + M(standing.y - floorY) + " m below the feet"
                           : ", no floor found, at the feet's height";
 
-            return DropSpot.Place(standing, dir, keep, found, floorY, DropSpot.Lift);
+            return Place(standing, dir, keep, found, floorY, Lift);
         }
 
         // An offset from a spot, cut back so it does not pass into whatever lies along it.
@@ -210,12 +210,12 @@ namespace HerdBellMod
             RaycastHit wall;
             // The ray reaches past the wanted length by the room, so something just beyond the end
             // still pulls the offset back.
-            float hit = Physics.Raycast(at, offset / want, out wall, want + DropSpot.Room,
-                DropSpot.Mask, QueryTriggerInteraction.Ignore)
+            float hit = Physics.Raycast(at, offset / want, out wall, want + Room,
+                Mask, QueryTriggerInteraction.Ignore)
                 ? wall.distance
                 : -1f;
 
-            return DropSpot.Scatter(offset, hit, DropSpot.Room);
+            return Scatter(offset, hit, Room);
         }
 
         // Out to the nearest thing the loot could not stand against, pulled in from there by

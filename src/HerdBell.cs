@@ -396,7 +396,7 @@ namespace HerdBellMod
 
             s_text.Length = 0;
             s_text.Append("Herd bell");
-            s_text.Append("\n[<color=yellow><b>$KEY_Use</b></color>] " + "Ring the bell");
+            s_text.Append("\n[<color=yellow><b>$KEY_Use</b></color>] Ring the bell");
             s_text.Append(readyCount > 0
                 ? " - " + readyCount + (readyCount == 1 ? " yield" : " yields") + " ready"
                 : " - nothing ready yet");
